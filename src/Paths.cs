@@ -12,7 +12,7 @@ namespace MuLauncher {
 
 		public static string Exe {
 			// Path of the running executable, used to skip copying the launcher onto itself.
-			get { return Process.GetCurrentProcess().MainModule.FileName; }
+			get { return typeof(Paths).Assembly.Location; }
 		}
 	}
 }

@@ -47,25 +47,25 @@ namespace MuUpdate {
 	/// <summary>RSA-SHA256 over the exact bytes of latest.json.</summary>
 	public static class Signing {
 		public static string NewPrivateKey() {
-			using (RSACng rsa = new RSACng(3072)) return rsa.ToXmlString(true);
+			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(3072)) return rsa.ToXmlString(true);
 		}
 
 		public static string PublicOf(string privateKeyXml) {
-			using (RSACng rsa = new RSACng()) {
+			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) {
 				rsa.FromXmlString(privateKeyXml);
 				return rsa.ToXmlString(false);
 			}
 		}
 
 		public static byte[] Sign(byte[] data, string privateKeyXml) {
-			using (RSACng rsa = new RSACng()) {
+			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) {
 				rsa.FromXmlString(privateKeyXml);
 				return rsa.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 			}
 		}
 
 		public static bool Verify(byte[] data, byte[] signature, string publicKeyXml) {
-			using (RSACng rsa = new RSACng()) {
+			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) {
 				rsa.FromXmlString(publicKeyXml);
 				return rsa.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 			}
@@ -235,7 +235,7 @@ namespace MuUpdate {
 
 	public sealed class Connect {
 		public string host { get; set; }
-		public int port { get; set; }
+		public int? port { get; set; }
 	}
 
 	/// <summary>releases/&lt;build&gt;.json.gz</summary>
