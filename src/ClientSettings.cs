@@ -27,7 +27,7 @@ namespace MuLauncher {
 			string language;
 			switch (options.Get("options", "language")) { case "Spn": language = "Español"; break; case "Por": language = "Português"; break; case "Eng": language = "English"; break; default: language = "—"; break; }
 			return new {
-				restart = "settings",
+				type = "settings",
 				renderer = method,
 				renderers = Renderers,
 				scale = Scales[scaleIndex],

@@ -110,7 +110,7 @@ namespace MuLauncher
         {
             // Sizes are in 96-DPI units. At 144 DPI the scale is 1.5, which gives a window of
             // 1650x960.
-            var scale = DeviceDpi / 96f;
+            float scale; using (var g = CreateGraphics()) scale = g.DpiX / 96f;
             Size = new Size((int)Math.Round(1100 * scale), (int)Math.Round(640 * scale));
 
             if (_options.Offscreen)

@@ -21,14 +21,14 @@ namespace MuLauncher.Tests
             string url = _repo.Publish("self", Repository.SampleGame(), other);
             string dir = Repository.Temp();
 
-            using (var run = Launcher.Start("--update-only --dir " + dir + " --base-url " + url, exe))
+            using (var run = new Launcher("--update-only --dir " + dir + " --base-url " + url, ("MULAUNCHER", exe)))
             {
-                string output = run.StandardOutput.ReadToEnd();
-                run.WaitForExit();
+                Assert.True(run.Exits());
+                string output = run.Output;
                 Assert.Contains("UPDATE_RESTART 9.9.9", output);
                 Assert.Contains("downloading | ", output);
                 Assert.Contains("UPDATE_READY 3f9c2a7b1e0d4c5a9b8e7f6d", output);
-                Assert.Equal(0, run.ExitCode);
+                Assert.Equal(0, run.Process.ExitCode);
             }
             Assert.Equal(File.ReadAllBytes(other), File.ReadAllBytes(exe));
             Assert.False(File.Exists(exe + ".old"));
