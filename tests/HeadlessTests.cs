@@ -21,7 +21,7 @@ namespace MuLauncher.Tests
             string url = _repo.Publish("self", Repository.SampleGame(), other);
             string dir = Repository.Temp();
 
-            using (var run = new Launcher("--update-only --dir " + dir + " --base-url " + url, ("MULAUNCHER", exe)))
+            using (var run = new Launcher("--update-only --dir " + dir + " --base-url " + url, ("MULAUNCHER", exe), ("DISPLAY", "")))
             {
                 Assert.True(run.Exits());
                 string output = run.Output;

@@ -8,11 +8,20 @@ using System.Threading;
 namespace MuLauncher.Tests
 {
     /// <summary>
-    /// The launcher run as the README starts it (stubs/start, under xvfb-run), with a home of its
+    /// The launcher run as the README starts it (stubs/start), with a home of its
     /// own: the page's messages go in as lines, what it posts comes out as lines.
     /// </summary>
     public sealed class Launcher : IDisposable
     {
+        /// <summary>One Xvfb for every window of the run, so a relaunched launcher keeps its display.</summary>
+        private static readonly Lazy<string> Display = new Lazy<string>(() =>
+        {
+            // It ends a second after the test run that started it.
+            string watch = "while kill -0 " + Process.GetCurrentProcess().Id + " 2>/dev/null; do sleep 1; done; kill $!";
+            var xvfb = Process.Start(new ProcessStartInfo("sh", "-c \"Xvfb -displayfd 1 -screen 0 1280x800x24 -nolisten tcp & " + watch + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            return ":" + xvfb.StandardOutput.ReadLine();
+        });
+
         public readonly string Home = Repository.Temp();
         public readonly Process Process;
         private readonly List<string> _lines = new List<string>();
@@ -26,7 +35,7 @@ namespace MuLauncher.Tests
             };
             info.EnvironmentVariables["HOME"] = Home;
             info.EnvironmentVariables["EXPLORER_LOG"] = Path.Combine(Home, "explorer.log");
-            info.EnvironmentVariables.Remove("DISPLAY");
+            info.EnvironmentVariables["DISPLAY"] = Display.Value;
             info.EnvironmentVariables.Remove("MONO_PATH");
             foreach (var (name, value) in environment) info.EnvironmentVariables[name] = value;
             Process = Process.Start(info);

@@ -82,5 +82,26 @@ namespace MuLauncher.Tests
             cfg.Save();
             Assert.Equal("; comentario\n[rendering]\nrenderer/rendering_method=\"forward_plus\"\nnuevo=true\n\n[otra]\nx=1\n\n[tercera]\n\ny=2\n", File.ReadAllText(path));
         }
+    
+
+        [Fact]
+        public void InstallerAsksOnlyBesideOtherFilesAndNeverMixesThem()
+        {
+            var config = new LauncherConfig { installFolder = "MU" };
+            string folder = Repository.Temp();
+            File.WriteAllText(Path.Combine(folder, "MuLauncher.exe"), "");
+            Directory.CreateDirectory(Path.Combine(folder, ".update"));
+            Assert.False(Installer.NeedsChoice(folder));
+            File.WriteAllText(Path.Combine(folder, "foto.jpg"), "");
+            Assert.True(Installer.NeedsChoice(folder));
+            File.WriteAllText(Path.Combine(folder, "MuClient.exe"), "");
+            Assert.False(Installer.NeedsChoice(folder));
+
+            Assert.Equal(folder, Installer.Resolve(folder, config));
+            string other = Repository.Temp(), empty = Repository.Temp();
+            File.WriteAllText(Path.Combine(other, "foto.jpg"), "");
+            Assert.Equal(Path.Combine(other, "MU"), Installer.Resolve(other, config));
+            Assert.Equal(empty, Installer.Resolve(empty, config));
+        }
     }
 }

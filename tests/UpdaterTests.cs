@@ -45,7 +45,7 @@ namespace MuLauncher.Tests
             Assert.Equal("mine", File.ReadAllText(Path.Combine(dir, "notes.txt")));
             var state = State.Load(dir);
             Assert.Equal("3f9c2a7b1e0d4c5a9b8e7f6d", state.build);
-            Assert.Equal(5, state.files.Count);
+            Assert.Equal(6, state.files.Count);
             Assert.StartsWith("Parche 1.4", hero);
             Assert.True(File.Exists(hero.Split('|')[1]));
             Assert.Contains(states, s => s.phase == "downloading");

@@ -131,7 +131,7 @@ namespace MuLauncher.Tests
                 Assert.True(window.Exits());
                 Assert.DoesNotContain(window.Lines, l => l.Contains("\"phase\":\"error\""));
             }
-            Assert.Equal(35, State.Load(dir).files.Count);
+            Assert.Equal(36, State.Load(dir).files.Count);
         }
 
         [Fact]
