@@ -32,7 +32,7 @@ namespace MuLauncher {
 				renderers = Renderers,
 				scale = Scales[scaleIndex],
 				// FSR needs the forward+ pipeline
-				scaleEnabled = scaleIndex >= 3 && method != 2,
+				scaleEnabled = scaleIndex < 3 || method == 2,
 				language = language
 			};
 		}

@@ -101,7 +101,7 @@ namespace MuLauncher
                 var cp = base.CreateParams;
                 // The window is redrawn on horizontal resize, which keeps the HTML frame from
                 // smearing while it is resized.
-                cp.ClassStyle |= 0x00020000; // CS_HREDRAW
+                cp.ClassStyle |= 0x0002; // CS_HREDRAW
                 return cp;
             }
         }

@@ -113,7 +113,7 @@ namespace MuLauncher
                 if (_extra != null)
                 {
                     try { File.AppendAllText(_extra, text, System.Text.Encoding.UTF8); }
-                    catch (IOException) { }
+                    catch (IOException) { } catch (UnauthorizedAccessException) { }
                 }
             }
         }

@@ -77,10 +77,14 @@ namespace MuLauncher.Tests
         {
             using (var window = Open("window-settings", Repository.Temp()))
             {
+                // An FSR scale needs Forward+.
+                string graphics = Path.Combine(window.Home, ".config/Godot/app_userdata/MU Client — Godot-C#/graphics.cfg");
+                Directory.CreateDirectory(Path.GetDirectoryName(graphics));
+                File.WriteAllText(graphics, "[graphics]\nrender_scale=3\n");
                 window.Send("{\"type\":\"ready\"}");
-                int first = window.WaitFor("\"type\":\"settings\"", "\"renderer\":0");
+                int first = window.WaitFor("\"type\":\"settings\"", "\"renderer\":0", "\"scaleEnabled\":false");
                 window.Send("{\"type\":\"renderer\",\"value\":2}");
-                window.WaitFor(first + 1, "\"type\":\"settings\"", "\"renderer\":2");
+                window.WaitFor(first + 1, "\"type\":\"settings\"", "\"renderer\":2", "\"scaleEnabled\":true");
                 window.Send("{\"type\":\"closeOnPlay\",\"value\":false}");
                 window.WaitFor(Ready);
                 window.Send("{\"type\":\"close\"}");
