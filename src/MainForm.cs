@@ -131,8 +131,8 @@ namespace MuLauncher
 
             // Value 2 for attribute 33 asks for rounded corners. The call is wrapped because older
             // Windows versions lack the attribute.
-            var radius = 2;
-            try { DwmSetWindowAttribute(Handle, 33 /*DWMWA_WINDOW_CORNER_PREFERENCE*/, ref radius, 4); }
+            var cornerPreference = 2;
+            try { DwmSetWindowAttribute(Handle, 33 /*DWMWA_WINDOW_CORNER_PREFERENCE*/, ref cornerPreference, 4); }
             catch (Exception) { }
 
             try
@@ -142,10 +142,10 @@ namespace MuLauncher
                 CoreWebView2Environment.SetLoaderDllFolderPath(Embedded.LoaderFolder());
                 // Con --offscreen la ventana está fuera del escritorio: se desactiva el
                 // cálculo de oclusión para que el navegador siga produciendo fotogramas.
-                var devToolsArgs = _options.Offscreen ? "--disable-features=CalculateNativeWinOcclusion" : null;
+                var browserArguments = _options.Offscreen ? "--disable-features=CalculateNativeWinOcclusion" : null;
                 var environment = await CoreWebView2Environment.CreateAsync(
                     null, Path.Combine(Paths.Local, "WebView2"),
-                    new CoreWebView2EnvironmentOptions(devToolsArgs));
+                    new CoreWebView2EnvironmentOptions(browserArguments));
                 await _web.EnsureCoreWebView2Async(environment);
             }
             catch (Exception err)
@@ -158,19 +158,19 @@ namespace MuLauncher
             }
 
             var view = _web.CoreWebView2;
-            var adjustments = view.Settings;
+            var settings = view.Settings;
             // DevTools, context menus and browser shortcuts are available only with --dev.
-            adjustments.AreDevToolsEnabled = _options.Dev;
-            adjustments.AreDefaultContextMenusEnabled = _options.Dev;
-            adjustments.AreBrowserAcceleratorKeysEnabled = _options.Dev;
-            adjustments.IsStatusBarEnabled = false;
-            adjustments.IsZoomControlEnabled = false;
-            adjustments.IsPasswordAutosaveEnabled = false;
-            adjustments.IsGeneralAutofillEnabled = false;
-            adjustments.IsSwipeNavigationEnabled = false;
+            settings.AreDevToolsEnabled = _options.Dev;
+            settings.AreDefaultContextMenusEnabled = _options.Dev;
+            settings.AreBrowserAcceleratorKeysEnabled = _options.Dev;
+            settings.IsStatusBarEnabled = false;
+            settings.IsZoomControlEnabled = false;
+            settings.IsPasswordAutosaveEnabled = false;
+            settings.IsGeneralAutofillEnabled = false;
+            settings.IsSwipeNavigationEnabled = false;
             // The property is wrapped because older runtimes lack it. It lets the page's CSS mark
             // drag regions of the window.
-            try { adjustments.IsNonClientRegionSupportEnabled = true; } catch (Exception) { }
+            try { settings.IsNonClientRegionSupportEnabled = true; } catch (Exception) { }
 
             view.AddWebResourceRequestedFilter(Origin + "*", CoreWebView2WebResourceContext.All);
             view.WebResourceRequested += OnResource;
