@@ -18,7 +18,7 @@ namespace MuLauncher
 
         public static State Load(string dir)
         {
-            string p = Path.Combine(dir, "launcher-state.json");
+            string p = Path.Combine(dir, Store.StateFile);
             try
             {
                 if (File.Exists(p))
@@ -58,7 +58,7 @@ namespace MuLauncher
         public void Save(string dir)
         {
             Directory.CreateDirectory(dir);
-            lock (this) Json.WriteFile(Path.Combine(dir, "launcher-state.json"), this);
+            lock (this) Json.WriteFile(Path.Combine(dir, Store.StateFile), this);
         }
     }
 }
