@@ -1,10 +1,10 @@
 namespace MuLauncher
 {
+    /// <summary>
+    /// How an update-and-launch attempt ended.
+    /// </summary>
     public enum Outcome
     {
-        /// <summary>
-        /// How an update-and-launch attempt ended.
-        /// </summary>
         Ready,
         Offline,
         Restart,
